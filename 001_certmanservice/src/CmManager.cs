@@ -100,6 +100,7 @@ namespace certman_service
                     thread.Start(process);
 
                     process.WaitForExit();
+                    thread.Join();
                     scriptRunning = false;
 
                     return process.ExitCode;
@@ -144,8 +145,7 @@ namespace certman_service
 
         /// <summary>
         /// Runs on its own thread and appends each non-empty stdout line, followed by CRLF, to
-        /// scriptOutput. Lines may still be unread when the process exits, and stderr is redirected
-        /// but never read.
+        /// scriptOutput, until the end of the stream. stderr is redirected but never read.
         /// </summary>
         private void updateOutput(Object obj)
         {
@@ -156,6 +156,10 @@ namespace certman_service
                     System.Diagnostics.Process process = (System.Diagnostics.Process)obj;
                     String val = "";
                     String line = process.StandardOutput.ReadLine();
+                    if (line == null)
+                    {
+                        break;
+                    }
 
                     if (line != null && line.Length > 0)
                     {
@@ -168,9 +172,6 @@ namespace certman_service
                     Logger.WriteErrorToEventLog("There was an error sending the output to the output log file.  Error: " + e.Message, Logger.LogType.ERROR);
                     break;
                 }
-                // The sleep paces the loop between reads. ReadLine already blocks until a line
-                // arrives or the stream ends.
-                System.Threading.Thread.Sleep(500);
             }
         }
 

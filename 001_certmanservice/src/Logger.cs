@@ -41,7 +41,7 @@ namespace certman_service
             }
             catch (Exception e)
             {
-                WriteToFileLog("Unable to write to the event log. " + e.Message);
+                WriteToFileLog("Unable to write to the event log. " + e.Message + " Message: " + message);
             }
         }
 
