@@ -1,7 +1,6 @@
 using SollaTra.crypto;
 using SollaTra.log;
 using SollaTra.model;
-using SollaTra.model.dao;
 using SollaTra.model.helpers;
 using SollaTra.Properties;
 using SollaTra.processors;

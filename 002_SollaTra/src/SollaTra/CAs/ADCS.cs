@@ -161,9 +161,7 @@ namespace SollaTra.CAs
             CERTADMINLib.CCertAdmin admin = null;
             try
             {
-                var guid = new Guid("37EABAF0-7FB6-11D0-8817-00A0C903B83C");
-                var t = Marshal.GetTypeFromCLSID(guid);
-                admin = (CERTADMINLib.CCertAdmin)Activator.CreateInstance(t);
+                admin = new CERTADMINLib.CCertAdmin();
                 admin.ResubmitRequest(caDetails, requestId);                
                 return;
             } catch (Exception ex) {
@@ -171,7 +169,7 @@ namespace SollaTra.CAs
             }
             finally
             {
-                if(admin != null)
+                if(admin != null && Marshal.IsComObject(admin))
                 {
                     Marshal.FinalReleaseComObject(admin);
                 }  
@@ -252,10 +250,8 @@ namespace SollaTra.CAs
             Impersonator impn = getImpersonator();
             try
             {
-                Guid guid = new Guid("37EABAF0-7FB6-11D0-8817-00A0C903B83C");
                 int code = GetReasonCode(reason);
-                Type t = Type.GetTypeFromCLSID(guid);
-                certadmin = (CERTADMINLib.CCertAdmin)Activator.CreateInstance(t);
+                certadmin = new CERTADMINLib.CCertAdmin();
                 certadmin.RevokeCertificate(caConfig, serialNum, code, DateTime.Now);
                 return;
             }
@@ -273,7 +269,7 @@ namespace SollaTra.CAs
             }
             finally
             {
-                if (certadmin != null)
+                if (certadmin != null && Marshal.IsComObject(certadmin))
                 {
                     Marshal.FinalReleaseComObject(certadmin);
                 }
@@ -290,9 +286,7 @@ namespace SollaTra.CAs
             Impersonator impn = getImpersonator();
             try
             {
-                Guid guid = new Guid("37EABAF0-7FB6-11D0-8817-00A0C903B83C");
-                Type t = Type.GetTypeFromCLSID(guid);
-                certadmin = (CERTADMINLib.CCertAdmin)Activator.CreateInstance(t);
+                certadmin = new CERTADMINLib.CCertAdmin();
                 int numCerts = (int)certadmin.GetCAProperty(caDetails, CR_PROP_CASIGCERTCOUNT, 0, PROPTYPE_LONG, CV_OUT_BINARY);
                 var b64Certs = (string)certadmin.GetCAProperty(caDetails, CR_PROP_CASIGCERTCHAIN, numCerts - 1, PROPTYPE_BINARY, 1);
                 ArrayList certs = SollaTra.utils.Utils.GetCertsFromP7(b64Certs);
@@ -304,7 +298,7 @@ namespace SollaTra.CAs
             }
             finally
             {
-                if (certadmin != null)
+                if (certadmin != null && Marshal.IsComObject(certadmin))
                 {
                     Marshal.FinalReleaseComObject(certadmin);
                 }

@@ -35,7 +35,7 @@ namespace SollaTra.Credentials
                 _wic = WindowsIdentity.Impersonate(IntPtr.Zero);
                 if (Win32NativeMethods.LogonUser(userName, domainName, password, (int)logonType, (int)logonProvider, ref logonToken) != 0)
                 {
-                    int retVal = Win32NativeMethods.DuplicateToken(logonToken, (int)SecurityImpersonationLevel.SecurityImpersonation, ref logonTokenDuplicate);
+                    int retVal = Win32NativeMethods.DuplicateToken(logonToken, (int)ImpersonationLevel.SecurityImpersonation, ref logonTokenDuplicate);
                     if (retVal != 0)
                     {
                         WindowsIdentity windowsIdentity = new WindowsIdentity(logonTokenDuplicate);
