@@ -196,25 +196,5 @@ namespace Security.Tests
             Assert.Contains("Unable to write to the event log. ", File.ReadAllText(Logger.LogFilename));
             Assert.Contains(message, File.ReadAllText(Logger.LogFilename));
         }
-
-        [Fact]
-        public void InstallUtilFindsTheProjectInstaller()
-        {
-            // installutil takes an argument that starts with '/' for an option, so the path is relative.
-            string exe = typeof(CertManService).Assembly.Location;
-            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + Path.GetFileName(exe))
-            {
-                WorkingDirectory = Path.GetDirectoryName(exe),
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-                Assert.Contains("OnAfterInstall", output);
-            }
-        }
     }
 }

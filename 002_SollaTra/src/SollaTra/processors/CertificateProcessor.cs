@@ -45,6 +45,7 @@ namespace SollaTra.processors
             for(int i = 0; i < numThreads; i++)
             {
                 Thread workerThread = new Thread(certProcessor.CsrWatcher);
+                workerThread.IsBackground = true;
                 workerThread.Start();
             }
         }

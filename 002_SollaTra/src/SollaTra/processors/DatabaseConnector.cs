@@ -12,6 +12,7 @@ namespace SollaTra.processors
         {
             DatabaseConnectorThread connectorThread = new DatabaseConnectorThread();
             Thread workerThread = new Thread(connectorThread.ConnectToDatabase);
+            workerThread.IsBackground = true;
             workerThread.Start();
         }
     }

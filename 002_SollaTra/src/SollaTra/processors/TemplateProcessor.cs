@@ -16,6 +16,7 @@ namespace SollaTra.processors
         {
             TemplateProcessorThread templateProc = new TemplateProcessorThread();
             Thread workerThread = new Thread(templateProc.TemplateWatcher);
+            workerThread.IsBackground = true;
             workerThread.Start();
         }
     }
