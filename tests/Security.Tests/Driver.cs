@@ -14,7 +14,7 @@ namespace Security.Tests
     /// The ADCS driver run as a user runs it: SollaTra.exe under mono-service, with its own HOME
     /// (settings and key container), event log folder and environment, against a MongoDB stand-in.
     /// </summary>
-    internal class Driver
+    public class Driver
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "driver-" + Guid.NewGuid().ToString("N"));
         private Process process;
