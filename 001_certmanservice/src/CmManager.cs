@@ -100,7 +100,9 @@ namespace certman_service
                     thread.Start(process);
 
                     process.WaitForExit();
-                    thread.Join();
+                    // The reader drains what the script wrote; a process that the script left
+                    // running may hold the output open, so the wait is bounded.
+                    thread.Join(5000);
                     scriptRunning = false;
 
                     return process.ExitCode;
