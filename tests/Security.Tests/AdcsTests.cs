@@ -58,7 +58,7 @@ namespace Security.Tests
             Assert.StartsWith("The submission of the CSR to the CA failed: ", e.Message);
             Assert.Contains("NoSuchTemplate", e.Message);
 
-            Assert.ThrowsAny<Exception>(() => new Adcs().submitRequest("bm90IGEgcmVxdWVzdA==", TestCa.Config, "WebServer", false));
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => new Adcs().submitRequest("bm90IGEgcmVxdWVzdA==", TestCa.Config, "WebServer", false));
         }
 
         [Fact]
