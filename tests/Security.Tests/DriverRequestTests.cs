@@ -42,10 +42,12 @@ namespace Security.Tests
             return Driver.Collection(Server.Port, name);
         }
 
+        /// <summary>The stop after the requests below, template requests among them, ends the process.</summary>
         public void Dispose()
         {
-            Driver.Stop();
+            bool stopped = Driver.Stop();
             Server.Stop();
+            Assert.True(stopped);
         }
     }
 

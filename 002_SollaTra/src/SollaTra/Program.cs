@@ -17,6 +17,9 @@ namespace SollaTra
             // Hands control to the service control manager and returns only after the service has
             // stopped.
             ServiceBase.Run(ServicesToRun);
+            // At the exit that follows, Mono would abort the background workers, whose handlers then
+            // wait on the database for ever; Exit ends the process without running them.
+            System.AppDomain.CurrentDomain.ProcessExit += (sender, e) => System.Environment.Exit(0);
         }
     }
 }
