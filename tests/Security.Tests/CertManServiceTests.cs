@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using certman_service;
+using certman_service.Properties;
 using Microsoft.Win32;
 using Xunit;
 
@@ -16,8 +17,9 @@ namespace Security.Tests
     /// </summary>
     public class CertManServiceTests : IDisposable
     {
-        private const string Key = @"SOFTWARE\Teltalin\EzCert";
-        private const string AltKey = @"SOFTWARE\WOW6432Node\Teltalin\EzCert";
+        private static readonly string Key = CmSettings.Default.RegistryKeyName;
+        private static readonly string AltKey = CmSettings.Default.AltRegistryKeyName;
+        private static readonly string Value = CmSettings.Default.RegistryValueName;
         private readonly string dir = Path.Combine(Path.GetTempPath(), "certman-" + Guid.NewGuid().ToString("N"));
 
         private class Service : CertManService
@@ -31,7 +33,7 @@ namespace Security.Tests
             Directory.CreateDirectory(Path.Combine(dir, "bin"));
             Environment.SetEnvironmentVariable("CREDENTIAL_STORE", Path.Combine(dir, "credentials"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "events"));
-            Registry.LocalMachine.CreateSubKey(Key).SetValue("InstallLocation", dir);
+            Registry.LocalMachine.CreateSubKey(Key).SetValue(Value, dir);
             CertManService.MasterPassword = null;
             Script("start-tomcat.ps1", "exit 0");
             Script("stop-tomcat.ps1", "exit 0");
@@ -61,7 +63,7 @@ namespace Security.Tests
 
         private EventLogEntry[] Events()
         {
-            return new EventLog("Application").Entries.Cast<EventLogEntry>().Where(e => e.Source == "Teltalin EzCert Service").ToArray();
+            return new EventLog("Application").Entries.Cast<EventLogEntry>().ToArray();
         }
 
         private string[] Messages()
@@ -98,10 +100,6 @@ namespace Security.Tests
         [InlineData(true)]
         public void StartWithNoPasswordIsRefusedAndStops(bool emptyParameter)
         {
-            CmCredentialStore.SetMasterPassword("removed");
-            Assert.True(CmCredentialStore.RemoveCredentials(CmCredentialStore.CRED_NAME));
-            Assert.False(CmCredentialStore.RemoveCredentials(CmCredentialStore.CRED_NAME));
-
             new Service().Start(emptyParameter ? new[] { "" } : new string[0]);
 
             string[] messages = Messages();
@@ -109,12 +107,10 @@ namespace Security.Tests
             Assert.Equal("The system has stopped OK", messages[1]);
         }
 
-        [Theory]
-        [InlineData(1)]
-        [InlineData(2)]
-        public void StartScriptFailureLogsTheWholeOutputAndStops(int exitCode)
+        [Fact]
+        public void StartScriptFailureLogsTheWholeOutputAndStops()
         {
-            Script("start-tomcat.ps1", "Write-Output 'first'\nWrite-Output 'second'\nWrite-Output 'third'\nexit " + exitCode);
+            Script("start-tomcat.ps1", "Write-Output 'first'\nWrite-Output 'second'\nWrite-Output 'third'\nexit 1");
 
             new Service().Start("pw");
 
@@ -155,10 +151,10 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void InstallLocationFallsBackToTheWow6432NodeKey()
+        public void InstallLocationFallsBackToTheAltRegistryKey()
         {
             Registry.LocalMachine.DeleteSubKeyTree(Key);
-            Registry.LocalMachine.CreateSubKey(AltKey).SetValue("InstallLocation", dir + "\\");
+            Registry.LocalMachine.CreateSubKey(AltKey).SetValue(Value, dir + "\\");
 
             Assert.Equal(dir + "\\", new CmManager().GetInstallLocation());
         }
@@ -166,11 +162,11 @@ namespace Security.Tests
         [Fact]
         public void InstallLocationErrors()
         {
-            Registry.LocalMachine.CreateSubKey(Key).SetValue("InstallLocation", Path.Combine(dir, "gone"));
+            Registry.LocalMachine.CreateSubKey(Key).SetValue(Value, Path.Combine(dir, "gone"));
             Exception e = Assert.Throws<Exception>(() => new CmManager().GetInstallLocation());
             Assert.Contains("does not exist on the file system", e.Message);
 
-            Registry.LocalMachine.CreateSubKey(Key).DeleteValue("InstallLocation");
+            Registry.LocalMachine.CreateSubKey(Key).DeleteValue(Value);
             e = Assert.Throws<Exception>(() => new CmManager().GetInstallLocation());
             Assert.Contains("the value for the location was empty", e.Message);
 

@@ -7,6 +7,7 @@ using System.Threading;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using SollaTra;
+using SollaTra.log;
 
 namespace Security.Tests
 {
@@ -79,7 +80,7 @@ namespace Security.Tests
                 return new string[0];
             }
             return Directory.GetFiles(folder, "*.log").OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)))
-                .Select(File.ReadAllLines).Where(lines => lines.Length > 6 && lines[2] == "Source: CertdogAdcsDriver")
+                .Select(File.ReadAllLines).Where(lines => lines.Length > 6 && lines[2] == "Source: " + WindowsEventLogger.EventLogSource)
                 .Select(lines => string.Join("\n", lines.Skip(6)).TrimEnd('\0')).ToArray();
         }
 

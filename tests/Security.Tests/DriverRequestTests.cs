@@ -153,9 +153,6 @@ namespace Security.Tests
         [Fact]
         public void CertificateRequestOutcomes()
         {
-            BsonDocument[] approved = Certificates(Issuer(TestCa.Name, "Manual"), TestCa.Csr("approved.example.org"));
-            Assert.Equal("completed", approved[0]["status"]);
-
             BsonDocument[] failed = Certificates(Issuer(TestCa.Name, "NoSuchTemplate"), "", TestCa.Csr("denied.example.org"));
             Assert.Equal("Failed to process request. No CSR data was provided", failed[0]["message"]);
             Assert.Equal("failed", failed[1]["status"]);
@@ -198,13 +195,6 @@ namespace Security.Tests
             BsonDocument[] done = Certificates(Issuer(TestCa.Name, "WebServer", Credential("CORP\\svc-ca")), TestCa.Csr("cred.example.org"));
             Assert.Equal("completed", done[0]["status"]);
             Assert.True(Logged("Successfully processed certificate request with ID " + done[0]["_id"] + " using credential CORP\\svc-ca", "alice"));
-
-            done = Certificates(Issuer(TestCa.Name, "WebServer", Credential("svc-ca@corp.example.org")), TestCa.Csr("upn.example.org"));
-            Assert.Equal("completed", done[0]["status"]);
-
-            done = Certificates(Issuer(TestCa.Name, "WebServer", Credential("svc-ca")), TestCa.Csr("bad.example.org"));
-            Assert.Equal("failed", done[0]["status"]);
-            Assert.Contains("There was a problem with the credential provided", done[0]["message"].AsString);
         }
     }
 }

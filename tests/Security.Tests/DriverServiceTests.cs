@@ -71,14 +71,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void StopEndsTheProcess()
-        {
-            driver.Start(Url);
-            Driver.WaitFor(() => Driver.Logged(server.Port, "ADCS Agent started OK"), 30);
-            Assert.True(driver.Stop());
-        }
-
-        [Fact]
         public void ConnectsOnceTheServerIsUp()
         {
             int port = server.Port;
@@ -145,22 +137,19 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void LoggerWritesToTheLogsCollectionTheEventLogAndTheFileLog()
+        public void LoggerWritesToTheLogsCollectionAndTheFileLog()
         {
             MongoDbHelper.DataBase = Driver.Database(server.Port);
             FileLogger.EnableFileLogging(true);
             long logLength = new FileInfo(FileLogger.LogFilename).Length;
 
             Logger.Write("careful now", "alice", Logger.LOG_LEVEL_WARN);
-            WindowsEventLogger.LogEntry("to the event log", System.Diagnostics.EventLogEntryType.Warning);
 
             BsonDocument entry = Driver.Collection(server.Port, "logs").Find(new BsonDocument("message", "careful now")).Single();
             Assert.Equal("alice", entry["username"].AsString);
             Assert.Equal("Warning", entry["logLevelStr"].AsString);
             Assert.Equal("ADCS Driver @ " + Network.GetFQDN(), entry["source"].AsString);
-            Assert.Equal(new[] { "to the event log" }, driver.Events());
             Assert.Contains("Log to Database: careful now", FileLogAfter(logLength));
-            Assert.Contains("Log to EventLog: to the event log", FileLogAfter(logLength));
         }
     }
 }

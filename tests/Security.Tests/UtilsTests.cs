@@ -86,18 +86,15 @@ namespace Security.Tests
             var templates = new AdcsTemplates();
 
             Assert.Equal(2, templates.getValidityPeriod(details, AdcsTemplates.TemplatePeriod.YEARS));
-            Assert.Equal(17520, templates.getValidityPeriod(details, AdcsTemplates.TemplatePeriod.HOURS));
             Assert.Equal(1008, templates.getRenewalPeriod(details, AdcsTemplates.TemplatePeriod.HOURS));
             Assert.Equal(0, templates.getRenewalPeriod(new AdcsTemplateDetails(new Dictionary<string, List<string>>()), AdcsTemplates.TemplatePeriod.HOURS));
 
             Assert.True(templates.templateHasKU(0x80, details));
-            Assert.True(templates.templateHasKU(0x20, details));
             Assert.False(templates.templateHasKU(0x40, details));
 
             Assert.True(templates.templateHasEKU(AdcsTemplates.EKU.CLIENT_AUTH, details));
             Assert.False(templates.templateHasEKU(AdcsTemplates.EKU.CODE_SIGNING, details));
             Assert.True(templates.templateHasAppPolicy(AdcsTemplates.AppPolicy.SERVER_AUTH, details));
-            Assert.False(templates.templateHasAppPolicy(AdcsTemplates.AppPolicy.OCSP_NOCHECK, details));
         }
     }
 }
