@@ -31,6 +31,7 @@ namespace certman_service
                 if (key != null)
                 {
                     Object val = key.GetValue(certman_service.Properties.CmSettings.Default.RegistryValueName);
+                    key.Close();
                     if (val != null)
                     {
                         // A value that is not a string becomes null here, and the next line then
@@ -92,6 +93,9 @@ namespace certman_service
                     processStartInfo.WorkingDirectory = workingDir;
 
                     process = System.Diagnostics.Process.Start(processStartInfo);
+                    // stderr is drained and dropped, so a script that writes much to it does not
+                    // block on a full pipe.
+                    process.BeginErrorReadLine();
                     thread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(updateOutput));
 
                     // The flag is set before the reader thread starts, so its loop does not exit
@@ -135,6 +139,10 @@ namespace certman_service
                     {
                         thread.Abort();
                     }
+                    if (process != null)
+                    {
+                        process.Dispose();
+                    }
                 }
                 catch (Exception)
                 {
@@ -147,7 +155,7 @@ namespace certman_service
 
         /// <summary>
         /// Runs on its own thread and appends each non-empty stdout line, followed by CRLF, to
-        /// scriptOutput, until the end of the stream. stderr is redirected but never read.
+        /// scriptOutput, until the end of the stream. stderr is not kept.
         /// </summary>
         private void updateOutput(Object obj)
         {

@@ -74,13 +74,11 @@ namespace certman_service
         {
             try
             { 
-                System.IO.FileStream fs = new System.IO.FileStream(LogFilename, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
-                System.IO.StreamWriter writer = new System.IO.StreamWriter(fs);
-                writer.WriteLine(DateTime.UtcNow.ToString("yyyyMMdd HH:mm:ss.fff - ") + message);
-                writer.Close();
-                writer.Dispose();
-                fs.Close();
-                fs.Dispose();
+                using (System.IO.FileStream fs = new System.IO.FileStream(LogFilename, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
+                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(fs))
+                {
+                    writer.WriteLine(DateTime.UtcNow.ToString("yyyyMMdd HH:mm:ss.fff - ") + message);
+                }
             }
             catch (Exception) { }
         }

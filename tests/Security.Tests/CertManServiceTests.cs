@@ -74,9 +74,10 @@ namespace Security.Tests
         [Fact]
         public void StartWithPasswordStoresItAndHandsItToTheStartScript()
         {
-            Script("start-tomcat.ps1", SaveSeen("$env:cmmasterpassword"));
+            // More on stderr than a pipe holds does not hold the start up.
+            Script("start-tomcat.ps1", SaveSeen("$env:cmmasterpassword") + "\n[Console]::Error.WriteLine('x' * 200000)");
 
-            new Service().Start("s3cret");
+            Assert.True(System.Threading.Tasks.Task.Run(() => new Service().Start("s3cret")).Wait(60000));
 
             Assert.Equal("s3cret", Seen());
             Assert.Equal("s3cret", CmCredentialStore.GetMasterPassword());
