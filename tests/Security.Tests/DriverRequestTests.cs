@@ -111,12 +111,9 @@ namespace Security.Tests
         [Fact]
         public void TemplateRequestsGetTheTemplatesAndCaCertificates()
         {
-            // Each notification has the watcher take one template request.
-            BsonDocument[] done =
-            {
-                Process("mstemplates", "mstemplatesnotifyreq", new BsonDocument("caId", Issuer(TestCa.Name, "WebServer"))).Single(),
-                Process("mstemplates", "mstemplatesnotifyreq", new BsonDocument("caId", Issuer("No Such CA", "WebServer"))).Single()
-            };
+            // One notification has the watcher take both template requests.
+            BsonDocument[] done = Process("mstemplates", "mstemplatesnotifyreq",
+                new BsonDocument("caId", Issuer(TestCa.Name, "WebServer")), new BsonDocument("caId", Issuer("No Such CA", "WebServer")));
 
             Assert.Equal("completed", done[0]["status"]);
             Assert.Equal(new BsonArray { "WebServer", "Manual" }, done[0]["templates"]);

@@ -67,6 +67,9 @@ namespace Security.Tests
             driver.Start();
             Driver.WaitFor(() => driver.Events().Length > 0, 30);
             Assert.StartsWith("There was a problem during initialisation. The service has not yet been configured", driver.Events()[0]);
+            // Nothing else starts: no attempt to reach a database.
+            System.Threading.Thread.Sleep(3000);
+            Assert.Single(driver.Events());
             Assert.True(driver.Stop());
         }
 

@@ -75,7 +75,7 @@ namespace SollaTra
         }
 
 
-        private void initialise(string[] args)
+        private bool initialise(string[] args)
         {
             try
             {
@@ -112,12 +112,15 @@ namespace SollaTra
                 {
                     throw new Exception("The service has not yet been configured. Run the configuration utility to set the database URL");
                 }
+                return true;
             }
             catch (Exception e)
             {
-                // Any failure here, including key loading, is logged and a stop is requested.
+                // Any failure here, including key loading, is logged, a stop is requested and OnStart
+                // starts nothing.
                 WindowsEventLogger.LogEntry("There was a problem during initialisation. " + e.Message + ". Service now stopping...", EventLogEntryType.Information);
                 Stop();
+                return false;
             }
         }
 
@@ -128,7 +131,10 @@ namespace SollaTra
         protected override void OnStart(string[] args)
         {
             //perform any initialisation
-            this.initialise(args);
+            if (!this.initialise(args))
+            {
+                return;
+            }
 
             //start timers
             this.startTimers();

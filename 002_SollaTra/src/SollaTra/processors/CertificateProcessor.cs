@@ -90,7 +90,7 @@ namespace SollaTra.processors
 
                         ChangeStreamDocument<BsonDocument> next = cursor.Current.FirstOrDefault();
 
-                        if (next.OperationType == ChangeStreamOperationType.Insert && next != null)
+                        if (next != null && next.OperationType == ChangeStreamOperationType.Insert)
                         {
                             if (next.FullDocument != null)
                             {
@@ -105,6 +105,8 @@ namespace SollaTra.processors
                 catch (Exception e)
                 {
                     Logger.Write("There was an error processing request. Details: " + e.Message, null, 2);
+                    // A pause, so that a lasting failure does not spin.
+                    Thread.Sleep(5000);
                 }
             }
         }

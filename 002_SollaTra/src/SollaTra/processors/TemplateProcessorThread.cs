@@ -24,7 +24,8 @@ namespace SollaTra.processors
 
         /// <summary>
         /// Runs forever on its own thread. Each pass opens a new change stream, waits for one
-        /// notification, handles a single template request and then starts again.
+        /// notification, handles every template request waiting for this agent and then starts
+        /// again.
         /// </summary>
         public void TemplateWatcher()
         {
@@ -61,9 +62,10 @@ namespace SollaTra.processors
                 }
                 catch (Exception e)
                 {
-                    // Every failure is logged and the loop goes on, so one bad request or a
-                    // dropped stream does not end the watcher.
+                    // Every failure is logged and the loop goes on after a pause, so one bad request
+                    // or a dropped stream does not end the watcher, and a lasting one does not spin.
                     Logger.Write("There was an error processing a template request. Details: " + e.Message, null, Logger.LOG_LEVEL_ERROR);
+                    Thread.Sleep(5000);
                 }
             }
         }
@@ -129,6 +131,9 @@ namespace SollaTra.processors
                     var update2 = Builders<BsonDocument>.Update.Set("status", MessageStatus.FAILED).Set("message", e.Message);
                     templateCollection.FindOneAndUpdate(requestFilter, update2);
                 }
+                // Then the next waiting request, so that those of the same batch, or that came
+                // meanwhile, are not left for a notification that has passed.
+                processTemplateRequest();
             }
             else
             {
