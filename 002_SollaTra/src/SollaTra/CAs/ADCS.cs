@@ -288,7 +288,7 @@ namespace SollaTra.CAs
             {
                 certadmin = new CERTADMINLib.CCertAdmin();
                 int numCerts = (int)certadmin.GetCAProperty(caDetails, CR_PROP_CASIGCERTCOUNT, 0, PROPTYPE_LONG, CV_OUT_BINARY);
-                var b64Certs = (string)certadmin.GetCAProperty(caDetails, CR_PROP_CASIGCERTCHAIN, numCerts - 1, PROPTYPE_BINARY, 1);
+                var b64Certs = (string)certadmin.GetCAProperty(caDetails, CR_PROP_CASIGCERTCHAIN, numCerts - 1, PROPTYPE_BINARY, CV_OUT_BASE64);
                 ArrayList certs = SollaTra.utils.Utils.GetCertsFromP7(b64Certs);
                 return certs;
             }

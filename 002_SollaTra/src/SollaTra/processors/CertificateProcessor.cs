@@ -104,7 +104,7 @@ namespace SollaTra.processors
 
                 catch (Exception e)
                 {
-                    Logger.Write("There was an error processing request. Details: " + e.Message, null, 2);
+                    Logger.Write("There was an error processing request. Details: " + e.Message, null, Logger.LOG_LEVEL_ERROR);
                     // A pause, so that a lasting failure does not spin.
                     Thread.Sleep(5000);
                 }
@@ -185,9 +185,8 @@ namespace SollaTra.processors
 
                 requestType = reqMsg["requestType"].AsInt32;
 
-                // Compares against the literal 2, which has the same value as REVOCATION_REQUEST.
-                // Any other type is handled as a certificate request.
-                if (requestType == 2)
+                // Any type other than REVOCATION_REQUEST is handled as a certificate request.
+                if (requestType == REVOCATION_REQUEST)
                 {
                     // Revocation request
                     string serialNumberToRevoke = reqMsg["serialNumberToRevoke"].AsString;
@@ -198,7 +197,7 @@ namespace SollaTra.processors
                     var completedUpdate = MongoDB.Driver.Builders<BsonDocument>.Update.Set("status", MessageStatus.COMPLETED).Set("completeTime", DateTime.Now);
 
                     certReqMessageCollection.FindOneAndUpdate(docIdFilter, completedUpdate);
-                    Logger.Write("Successfully processed revocation request for serial number " + serialNumberToRevoke + " and CA config '" + ca.msConfig + "' using " + (usingLocalCredential ? "local credential" : "credential " + credential.username), requestingUser, 4);
+                    Logger.Write("Successfully processed revocation request for serial number " + serialNumberToRevoke + " and CA config '" + ca.msConfig + "' using " + (usingLocalCredential ? "local credential" : "credential " + credential.username), requestingUser, Logger.LOG_LEVEL_INFO);
                 }
 
                 else
@@ -213,7 +212,7 @@ namespace SollaTra.processors
                     var completedUpdate = MongoDB.Driver.Builders<BsonDocument>.Update.Set("pemCertificate", pemCertificate).Set("status", MessageStatus.COMPLETED).Set("completeTime", DateTime.Now);
 
                     certReqMessageCollection.FindOneAndUpdate(docIdFilter, completedUpdate);
-                    Logger.Write("Successfully processed certificate request with ID " + MongoDbHelper.GetId(reqMsg) + " using " + (usingLocalCredential ? "local credential" : "credential " + credential.username), requestingUser, 4);
+                    Logger.Write("Successfully processed certificate request with ID " + MongoDbHelper.GetId(reqMsg) + " using " + (usingLocalCredential ? "local credential" : "credential " + credential.username), requestingUser, Logger.LOG_LEVEL_INFO);
                     
                 }
             }
@@ -224,7 +223,7 @@ namespace SollaTra.processors
                 // wording then omits the request kind.
                 var failedUpdate = MongoDB.Driver.Builders<BsonDocument>.Update.Set("status", MessageStatus.FAILED).Set("message", "Failed to process request. " + e.Message);
                 certReqMessageCollection.FindOneAndUpdate(docIdFilter, failedUpdate);
-                Logger.Write("Failed to process" + ((requestType == 0) ? "" : ((requestType == 2) ? " revocation" : " certificate")) + " request with ID " + MongoDbHelper.GetId(reqMsg) + ". Details: " + e.Message, requestingUser, 2);
+                Logger.Write("Failed to process" + ((requestType == 0) ? "" : ((requestType == REVOCATION_REQUEST) ? " revocation" : " certificate")) + " request with ID " + MongoDbHelper.GetId(reqMsg) + ". Details: " + e.Message, requestingUser, Logger.LOG_LEVEL_ERROR);
             }
         }
 

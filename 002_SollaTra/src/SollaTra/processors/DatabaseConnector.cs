@@ -40,7 +40,7 @@ namespace SollaTra.processors
                     {
                         MongoDbHelper.ConnectToDatabase();
                         WindowsEventLogger.LogEntry("Connected to database OK. Future logging will go to the database unless the database fails", System.Diagnostics.EventLogEntryType.Information);
-                        SollaTra.log.Logger.Write("ADCS Agent started OK", null, 4);
+                        SollaTra.log.Logger.Write("ADCS Agent started OK", null, SollaTra.log.Logger.LOG_LEVEL_INFO);
                     }
 
                     catch (Exception e)
