@@ -186,9 +186,7 @@ namespace SollaTra.CAs
                 {
                     case CR_DISP_ISSUED: // certificate issued
                         {
-                            req.GetCertificate(CV_OUT_BASE64 | CR_OUT_CHAIN);
-                            string ss = req.GetCertificate(CV_OUT_BASE64 | CR_OUT_CHAIN);
-                            return ss;
+                            return req.GetCertificate(CV_OUT_BASE64 | CR_OUT_CHAIN);
                         }
                     case CR_DISP_UNDER_SUBMISSION:
                         {

@@ -294,7 +294,7 @@ namespace SollaTra.CAs
                         {
                             // Any other TemplatePeriod value, reachable only through a cast,
                             // returns plain seconds.
-                            return secondsFromBase64Filetime(s);
+                            return seconds;
                         }
                     }
                     return 0;

@@ -55,11 +55,11 @@ namespace SollaTra.Credentials
             {
                 if (logonToken != IntPtr.Zero)
                 {
-                    bool flag = Win32NativeMethods.CloseHandle(logonToken);
+                    Win32NativeMethods.CloseHandle(logonToken);
                 }
                 if (logonTokenDuplicate != IntPtr.Zero)
                 {
-                    bool flag2 = Win32NativeMethods.CloseHandle(logonTokenDuplicate);
+                    Win32NativeMethods.CloseHandle(logonTokenDuplicate);
                 }
             }
         }

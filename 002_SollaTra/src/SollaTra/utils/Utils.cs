@@ -135,8 +135,7 @@ namespace SollaTra.utils
             String strHex = "";
             foreach (byte b in data)
             {
-                Convert.ToUInt32(b);
-                strHex += System.String.Format("{0:X2}", Convert.ToUInt32(b.ToString()));
+                strHex += System.String.Format("{0:X2}", b);
             }
 
             return strHex;

@@ -28,8 +28,7 @@ namespace SollaTra.model.helpers
         public static void SetDatabaseUrl(string url)
         {
             // The connection string is saved encrypted, because it may contain credentials.
-            string url2 = AgentCrypto.EncryptDataWithPublicKey(url);
-            SollaTra.Properties.Settings.Default.DatabaseConnectionString = url2;
+            SollaTra.Properties.Settings.Default.DatabaseConnectionString = AgentCrypto.EncryptDataWithPublicKey(url);
             SollaTra.Properties.Settings.Default.Initialised = true;
             SollaTra.Properties.Settings.Default.Save();
         }
