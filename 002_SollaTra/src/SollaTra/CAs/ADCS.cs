@@ -114,7 +114,7 @@ namespace SollaTra.CAs
             try
             {
                 CCertConfig config = new CCertConfig();
-                CCertRequest reqq = new CCertRequest();
+                CCertRequest req = new CCertRequest();
                 if (caDetails == null || caDetails.Length == 0)
                 {
                     caDetails = config.GetConfig(CC_UIPICKCONFIG);
@@ -125,17 +125,17 @@ namespace SollaTra.CAs
                     attribs = "CertificateTemplate:" + templateName;
                 }
                 b64Request = utils.Utils.CleanCsr(b64Request);  
-                int statusCode = reqq.Submit(CR_IN_BASE64, b64Request, attribs, caDetails);
+                int statusCode = req.Submit(CR_IN_BASE64, b64Request, attribs, caDetails);
                 if (statusCode != CR_DISP_ISSUED)
                 {
-                    string err = reqq.GetDispositionMessage();
+                    string err = req.GetDispositionMessage();
                     if (statusCode == CR_DISP_UNDER_SUBMISSION)
                     {
-                        int requestId = reqq.GetRequestId();
+                        int requestId = req.GetRequestId();
                         approveRequest(caDetails, requestId);
-                        reqq.RetrievePending(requestId, caDetails);
+                        req.RetrievePending(requestId, caDetails);
                     } else { 
-                        throw new Exception("The submission of the CSR to the CA failed: " + err + ", Last status: " + reqq.GetLastStatus());
+                        throw new Exception("The submission of the CSR to the CA failed: " + err + ", Last status: " + req.GetLastStatus());
                     }
                 }
                 int mode = CV_OUT_BASE64;
@@ -143,7 +143,7 @@ namespace SollaTra.CAs
                 {
                     mode = CV_OUT_BASE64 | CR_OUT_CHAIN;
                 }
-                return reqq.GetCertificate(mode);
+                return req.GetCertificate(mode);
             } catch (Exception ex) { 
                 throw ex;
             }

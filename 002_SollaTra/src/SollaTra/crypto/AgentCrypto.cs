@@ -99,9 +99,9 @@ namespace SollaTra.crypto
             ICryptoTransform decryptor = symmetricAlgorithm.CreateDecryptor(keyBytes, IV);
             using (MemoryStream stream = new MemoryStream(buffer))
             {
-                using (CryptoStream stream2 = new CryptoStream(stream, decryptor, CryptoStreamMode.Read))
+                using (CryptoStream cryptoStream = new CryptoStream(stream, decryptor, CryptoStreamMode.Read))
                 {
-                    using (StreamReader reader = new StreamReader(stream2))
+                    using (StreamReader reader = new StreamReader(cryptoStream))
                     {
                         return reader.ReadToEnd();
                     }

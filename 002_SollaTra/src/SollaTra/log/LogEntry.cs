@@ -9,7 +9,7 @@ namespace SollaTra.log
     /// </summary>
     public class LogEntry
     {
-        private string transcationId;
+        private string transactionId;
         private string user;
         private string message;
         private int logLevel;
@@ -26,7 +26,7 @@ namespace SollaTra.log
 
         public LogEntry(string transactionId, string user, string message, int logLevel) : this(message, logLevel)
         {
-            this.transcationId = transactionId;
+            this.transactionId = transactionId;
             this.user = user;
         }
     }

@@ -79,12 +79,12 @@ namespace SollaTra.processors
 
                 try
                 {
-                    var logCollection = MongoDbHelper.GetCollection(DbCollections.CERTS_NOTIFY_REQ);
+                    var notifyCollection = MongoDbHelper.GetCollection(DbCollections.CERTS_NOTIFY_REQ);
 
                     // UpdateLookup makes FullDocument available, and the block below relies on it.
                     var options = new ChangeStreamOptions { FullDocument = ChangeStreamFullDocumentOption.UpdateLookup };
 
-                    using (var cursor = logCollection.Watch(options))
+                    using (var cursor = notifyCollection.Watch(options))
                     {
                         while (cursor.MoveNext() && cursor.Current.Count() == 0) ;
 

@@ -100,8 +100,8 @@ namespace SollaTra.processors
                     }
 
                     CaCredential credential = MongoDbHelper.GetCaCredentialFromId(ca.credentialId);
-                    string[] ts = getTemplates(credential, ca.msConfig);
-                    BsonValue templates = BsonValue.Create(ts);
+                    string[] templateNames = getTemplates(credential, ca.msConfig);
+                    BsonValue templates = BsonValue.Create(templateNames);
                     FileLogger.Write("Obtained templates OK");
 
                     // If this fails, it returns an empty array instead of throwing, and the
@@ -111,11 +111,11 @@ namespace SollaTra.processors
 
                     FileLogger.Write("Obtained CA certificates OK");
 
-                    var update2 = Builders<BsonDocument>.Update.Set("templates", templates).Set("caCertificates", casBson).Set("status", MessageStatus.COMPLETED);
-                    templateCollection.FindOneAndUpdate(requestFilter, update2);
+                    var completedUpdate = Builders<BsonDocument>.Update.Set("templates", templates).Set("caCertificates", casBson).Set("status", MessageStatus.COMPLETED);
+                    templateCollection.FindOneAndUpdate(requestFilter, completedUpdate);
 
                     string templateStr = "";
-                    foreach (var s in ts)
+                    foreach (var s in templateNames)
                     {
                         templateStr = templateStr + s + " ";
                     }
@@ -128,8 +128,8 @@ namespace SollaTra.processors
                     Logger.Write("Failed to process request for templates. Details: " + e.Message, null, Logger.LOG_LEVEL_ERROR);
                     // The exception text is stored in the request so the API service can show why
                     // it failed.
-                    var update2 = Builders<BsonDocument>.Update.Set("status", MessageStatus.FAILED).Set("message", e.Message);
-                    templateCollection.FindOneAndUpdate(requestFilter, update2);
+                    var failedUpdate = Builders<BsonDocument>.Update.Set("status", MessageStatus.FAILED).Set("message", e.Message);
+                    templateCollection.FindOneAndUpdate(requestFilter, failedUpdate);
                 }
                 // Then the next waiting request, so that those of the same batch, or that came
                 // meanwhile, are not left for a notification that has passed.

@@ -251,10 +251,10 @@ namespace SollaTra.model.helpers
                     // re-encrypts for it.
                     agentCollection.DeleteOne(deleteFilter);
                 }
-                catch (Exception e5)
+                catch (Exception deleteException)
                 {
-                    FileLogger.Write("Unable to delete the agent registration from the database. Either the database is down or the database account does not have permissions to delete. Details: " + e5.Message);
-                    Logger.Write("Attempt to delete registration failed. Details: " + e5.Message, null, Logger.LOG_LEVEL_DEBUG);
+                    FileLogger.Write("Unable to delete the agent registration from the database. Either the database is down or the database account does not have permissions to delete. Details: " + deleteException.Message);
+                    Logger.Write("Attempt to delete registration failed. Details: " + deleteException.Message, null, Logger.LOG_LEVEL_DEBUG);
                 }
             }
 
