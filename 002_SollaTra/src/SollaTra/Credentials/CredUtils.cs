@@ -20,20 +20,16 @@ namespace SollaTra.Credentials
                 {
                     if (atIndex == -1)
                     {
+                        int lastBackSlashIndex = cred.username.LastIndexOf('\\');
+                        if (lastBackSlashIndex == -1)
                         {
-                            int lastBackSlashIndex = cred.username.LastIndexOf('\\');
-                            if (lastBackSlashIndex == -1)
-                            {
-                                {
-                                    throw new Exception("A credential was provided but the format was not correct. It must be either domain\\username or username@domain");
-                                }
-                            }
-                            username = cred.username.Substring(lastBackSlashIndex + 1);
-                            domain = cred.username.Substring(0, lastBackSlashIndex);
-                            FileLogger.Write("Using credential: " + domain + "\\" + username);
-                            password = crypto.AgentCrypto.DecryptData(cred.password);
-                            FileLogger.Write("Decrypted credential OK");
+                            throw new Exception("A credential was provided but the format was not correct. It must be either domain\\username or username@domain");
                         }
+                        username = cred.username.Substring(lastBackSlashIndex + 1);
+                        domain = cred.username.Substring(0, lastBackSlashIndex);
+                        FileLogger.Write("Using credential: " + domain + "\\" + username);
+                        password = crypto.AgentCrypto.DecryptData(cred.password);
+                        FileLogger.Write("Decrypted credential OK");
                     }
                     else
                     {
@@ -67,9 +63,7 @@ namespace SollaTra.Credentials
                 int lastBackSlashIndex = cred.username.LastIndexOf('\\');
                 if (lastBackSlashIndex == -1)
                 {
-                    {
-                        throw new Exception("A credential was provided but the format was not correct. It must be either domain\\username or username@domain");
-                    }
+                    throw new Exception("A credential was provided but the format was not correct. It must be either domain\\username or username@domain");
                 }
                 return cred.username.Substring(lastBackSlashIndex + 1);
             }
@@ -86,9 +80,7 @@ namespace SollaTra.Credentials
                 int lastBackSlashIndex = cred.username.LastIndexOf('\\');
                 if (lastBackSlashIndex == -1)
                 {
-                    {
-                        throw new Exception("A credential was provided but the format was not correct. It must be either domain\\username or username@domain");
-                    }
+                    throw new Exception("A credential was provided but the format was not correct. It must be either domain\\username or username@domain");
                 }
                 return cred.username.Substring(0, lastBackSlashIndex);
             }
