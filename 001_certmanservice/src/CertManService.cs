@@ -41,7 +41,7 @@ namespace certman_service
                 {
                     MasterPassword = masterPasswordInput;
                     CmCredentialStore.SetMasterPassword(masterPasswordInput);
-                    Logger.WriteErrorToEventLog("A new master password was set", Logger.LogType.EVENT);
+                    Logger.WriteToEventLog("A new master password was set", Logger.LogType.EVENT);
                 }
             }
             // Startup is refused rather than running the start script without a password. The
@@ -72,11 +72,11 @@ namespace certman_service
                 // non-zero code is only logged and the service keeps running.
                 if (exitCode == 0)
                 {
-                    Logger.WriteErrorToEventLog("The system has started OK", Logger.LogType.EVENT);
+                    Logger.WriteToEventLog("The system has started OK", Logger.LogType.EVENT);
                 }
                 else if (exitCode == 1 || exitCode == 2)
                 {
-                    Logger.WriteErrorToEventLog("The system failed to start.\r\n" +
+                    Logger.WriteToEventLog("The system failed to start.\r\n" +
                         "The output from the " + startScript + " script was:\r\n" + install.GetScriptOutput() + "\r\n" +
                         "Check the system was installed correctly and no changes have been made to the file system\r\n" +
                         "Confirm the correct privileges are in place to run the script\r\n" +
@@ -87,14 +87,14 @@ namespace certman_service
                 }
                 else
                 {
-                    Logger.WriteErrorToEventLog("During startup a return code of " + exitCode +
+                    Logger.WriteToEventLog("During startup a return code of " + exitCode +
                         " was recieved when running " + startScript + "\r\n" +
                         "The output from the script was:\r\n" + install.GetScriptOutput() + "\r\n", Logger.LogType.ERROR);
                 }
             }
             catch (Exception e)
             {
-                Logger.WriteErrorToEventLog("Unable to start the system. " + e.Message, Logger.LogType.ERROR);
+                Logger.WriteToEventLog("Unable to start the system. " + e.Message, Logger.LogType.ERROR);
                 Stop();
             }
         }
@@ -116,11 +116,11 @@ namespace certman_service
                 // stopped but the API did not. Any other non-zero code is reported as unexpected.
                 if (exitCode == 0)
                 {
-                    Logger.WriteErrorToEventLog("The system has stopped OK", Logger.LogType.EVENT);
+                    Logger.WriteToEventLog("The system has stopped OK", Logger.LogType.EVENT);
                 }
                 else if (exitCode == 1)
                 {
-                    Logger.WriteErrorToEventLog("The system failed to stop because the database could not be stopped\r\n" +
+                    Logger.WriteToEventLog("The system failed to stop because the database could not be stopped\r\n" +
                         "The output from the " + stopScript + " script was:\r\n" + install.GetScriptOutput() + "\r\n" +
                         "Confirm the correct privileges are in place to run the script\r\n" +
                         "If the script can be run from a powershell window OK then this indicates that this service does not have the correct permissions\r\n" +
@@ -128,7 +128,7 @@ namespace certman_service
                 }
                 else if (exitCode == 2)
                 {
-                    Logger.WriteErrorToEventLog("The database has stopped OK but the API service has failed to stop\r\n" +
+                    Logger.WriteToEventLog("The database has stopped OK but the API service has failed to stop\r\n" +
                         "The output from the " + stopScript + " script was:\r\n" + install.GetScriptOutput() + "\r\n" +
                         "Check that no changes have been made to the file system\r\n" +
                         "Confirm the correct privileges are in place to run the script\r\n" +
@@ -137,14 +137,14 @@ namespace certman_service
                 }
                 else
                 {
-                    Logger.WriteErrorToEventLog("During shutdown a return code of " + exitCode +
+                    Logger.WriteToEventLog("During shutdown a return code of " + exitCode +
                         " was recieved when running " + stopScript + "\r\n" +
                         "The output from the script was:\r\n" + install.GetScriptOutput() + "\r\n", Logger.LogType.ERROR);
                 }
             }
             catch (Exception e)
             {
-                Logger.WriteErrorToEventLog("Unable to stop the system. " + e.Message, Logger.LogType.ERROR);
+                Logger.WriteToEventLog("Unable to stop the system. " + e.Message, Logger.LogType.ERROR);
             }
 
         }

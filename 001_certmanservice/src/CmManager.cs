@@ -179,7 +179,7 @@ namespace certman_service
                 }
                 catch (Exception e)
                 {
-                    Logger.WriteErrorToEventLog("There was an error sending the output to the output log file.  Error: " + e.Message, Logger.LogType.ERROR);
+                    Logger.WriteToEventLog("There was an error sending the output to the output log file.  Error: " + e.Message, Logger.LogType.ERROR);
                     break;
                 }
             }

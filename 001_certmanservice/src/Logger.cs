@@ -21,7 +21,7 @@ namespace certman_service
         /// Writes to the Application log, creating the source on first use. Creating a source needs
         /// administrative rights. If writing fails, the message goes to the file log instead.
         /// </summary>
-        public static void WriteErrorToEventLog(String message, LogType logType)
+        public static void WriteToEventLog(String message, LogType logType)
         {
             try
             {

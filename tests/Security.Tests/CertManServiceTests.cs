@@ -182,13 +182,13 @@ namespace Security.Tests
         [Fact]
         public void EventsGoToTheApplicationLogElseToTheFileLog()
         {
-            Logger.WriteErrorToEventLog("informed", Logger.LogType.EVENT);
-            Logger.WriteErrorToEventLog("failed", Logger.LogType.ERROR);
+            Logger.WriteToEventLog("informed", Logger.LogType.EVENT);
+            Logger.WriteToEventLog("failed", Logger.LogType.ERROR);
             Assert.Equal(new[] { EventLogEntryType.Information, EventLogEntryType.Error }, Events().Select(e => e.EntryType).ToArray());
 
             string message = "lost event " + Guid.NewGuid();
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "unsupported");
-            Logger.WriteErrorToEventLog(message, Logger.LogType.ERROR);
+            Logger.WriteToEventLog(message, Logger.LogType.ERROR);
 
             Assert.Contains("Unable to write to the event log. ", File.ReadAllText(Logger.LogFilename));
             Assert.Contains(message, File.ReadAllText(Logger.LogFilename));
