@@ -164,17 +164,15 @@ namespace certman_service
                 try
                 {
                     System.Diagnostics.Process process = (System.Diagnostics.Process)obj;
-                    String val = "";
                     String line = process.StandardOutput.ReadLine();
                     if (line == null)
                     {
                         break;
                     }
 
-                    if (line != null && line.Length > 0)
+                    if (line.Length > 0)
                     {
-                        val = line + "\r\n";
-                        scriptOutput += val;
+                        scriptOutput += line + "\r\n";
                     }
                 }
                 catch (Exception e)
