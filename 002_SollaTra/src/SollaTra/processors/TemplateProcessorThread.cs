@@ -56,7 +56,11 @@ namespace SollaTra.processors
                         {
                             var id = new ObjectId(first.FullDocument.GetElement("_id").Value.ToString());
                             FileLogger.Write("Notification for templates received with id: " + id);
-                            processTemplateRequest();
+                            // Every waiting request is taken, so that those of the same batch, or that
+                            // came meanwhile, are not left for a notification that has passed.
+                            while (processTemplateRequest())
+                            {
+                            }
                         }
                     }
                 }
@@ -70,7 +74,10 @@ namespace SollaTra.processors
             }
         }
 
-        private void processTemplateRequest()
+        /// <summary>
+        /// Claims and handles one waiting request; false when none is waiting for this agent.
+        /// </summary>
+        private bool processTemplateRequest()
         {
             IMongoCollection<BsonDocument> templateCollection = MongoDbHelper.GetCollection(DbCollections.TEMPLATES);
             var filterPending = Builders<BsonDocument>.Filter.Eq("status", MessageStatus.NOT_STARTED);
@@ -131,13 +138,12 @@ namespace SollaTra.processors
                     var failedUpdate = Builders<BsonDocument>.Update.Set("status", MessageStatus.FAILED).Set("message", e.Message);
                     templateCollection.FindOneAndUpdate(requestFilter, failedUpdate);
                 }
-                // Then the next waiting request, so that those of the same batch, or that came
-                // meanwhile, are not left for a notification that has passed.
-                processTemplateRequest();
+                return true;
             }
             else
             {
                 FileLogger.Write("Received template request notification but the request was not for this agent");
+                return false;
             }
         }
 
